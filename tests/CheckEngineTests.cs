@@ -7,10 +7,8 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using SkiData.Common.checkresult;
-using ValteLix;
 using ValteLix.DataClasses.CapCorn;
 using ValteLix.GateHost;
-using ValteLix.GuestCardServer;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -189,7 +187,7 @@ namespace ValteLix.Tests
         [Fact]
         public void Backlog_ResendsWithFlag3_DropsExpiredEntries()
         {
-            Engine(settings + "<EmergencyTransactionsIntervall>1</EmergencyTransactionsIntervall><OfflineTransactionsValidity>60</OfflineTransactionsValidity>").CheckTicket(null, new Checkpoint { Id = 1 }, DateTime.Now, 1);
+            Check(Engine(settings + "<EmergencyTransactionsIntervall>1</EmergencyTransactionsIntervall><OfflineTransactionsValidity>60</OfflineTransactionsValidity>"), null);
             foreach (string[] entry in new[] { new[] { "1234567890", DateTime.Now.AddMinutes(-10).ToString("yyyy-MM-dd HH:mm:ss") }, new[] { "5555", DateTime.Now.AddHours(-2).ToString("yyyy-MM-dd HH:mm:ss") } })
                 Base.WriteTransactionToEmergencyList(new Transaction { ticketCheck = new TicketCheck { ccid = 100, pincode = 1234, checkpointId = 1, imageOrBarCode = entry[0], chipId = 12, deviceType = 3, cktm = entry[1], cktmSpecified = true } });
 

@@ -2,7 +2,6 @@
 // CheckTicket for each ticket read from standard input and Notify when the turnstile turned.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using SkiData.Common.checkresult;
 using SkiData.Common.datatypes;
 using SkiData.Ski.Access;
@@ -68,8 +67,8 @@ namespace ValteLix.GateHost
             {
                 transactionId++;
                 string[] read = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-                int[] numbers = read.Skip(1).Select(x => Convert.ToInt32(x)).Concat(new[] { 12, 0, 0 }.Skip(read.Length - 1)).ToArray();
-                DataCarrier dataCarrier = read.Length == 0 ? null : new DataCarrier(read[0], numbers[0], numbers[1], numbers[2]);
+                int Number(int index, int missing) => read.Length > index ? Convert.ToInt32(read[index]) : missing;
+                DataCarrier dataCarrier = read.Length == 0 ? null : new DataCarrier(read[0], Number(1, 12), Number(2, 0), Number(3, 0));
 
                 ITicketCheckResult result = engine.CheckTicket(dataCarrier, checkpoint, DateTime.Now, transactionId);
                 Console.WriteLine("Ergebnis " + result.Result + ", " + result.Action.Signal + ": \"" + result.Action.Text + "\" / \"" + result.ExtAction.Text + "\"");

@@ -85,7 +85,7 @@ namespace ValteLix.GuestCardServer
 
             int result = 0;
             string line1 = "Willkommen!";
-            string line2 = card == null ? "" : card[3];
+            string line2 = card?[3];
             if (card == null)
             {
                 result = -1;
