@@ -248,6 +248,7 @@ namespace ValteLix
                     if (!logDir.EndsWith("\\"))
                         logDir += "\\";
 
+                    sw?.Dispose();
                     sw = new StreamWriter(logDir + "CcGuestCardCheckEngine_" + globalCheckpointId + "_" + DateTime.Today.ToString("yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture) + ".log", true);
                     sw.AutoFlush = true;
                     traceFileDate = DateTime.Today;
@@ -411,16 +412,16 @@ namespace ValteLix
             // Only the read is done under the lock. The loop then works on this snapshot, and each
             // removal rereads and rewrites the file under the lock, so entries added meanwhile are
             // kept.
-            lock (LockEmergencyFile)
-            {
-                using (StreamReader sr = new StreamReader(ccEmergencyListFilePath))
-                {
-                    serializedContentEmergencyList = sr.ReadToEnd();
-                }
-            }
-
             try
             {
+                lock (LockEmergencyFile)
+                {
+                    using (StreamReader sr = new StreamReader(ccEmergencyListFilePath))
+                    {
+                        serializedContentEmergencyList = sr.ReadToEnd();
+                    }
+                }
+
                 TransactionList deSerializedEmergencyList = (TransactionList)XmlSerialization.DeserializeXmlTo(serializedContentEmergencyList, typeof(TransactionList));
 
                 try
@@ -477,7 +478,7 @@ namespace ValteLix
             }
             catch (Exception ex)
             {
-                Trace("xxxxxxxxxxxxx EXCEPTION deserializing emergency list: " + ex.Message + " xxxxxxxxxxxxx");
+                Trace("xxxxxxxxxxxxx EXCEPTION reading emergency list: " + ex.Message + " xxxxxxxxxxxxx");
             }
         }
 

@@ -42,7 +42,7 @@ namespace ValteLix
 
             if (ccGuestCardConfig.ccGuestCardSetting.CapCornBarcode != true)
             {
-                int result = 1;
+                int result = 0;
                 ccCheckResult ccResult = new ccCheckResult();
                 ccResult.transactionDate = readingTime.ToString("yyyy-MM-dd HH:mm:ss");
                 foreach (SkiData.Ski.Access.IPermissionInfo perm in dataCarrier.Permissions())
@@ -105,6 +105,7 @@ namespace ValteLix
                         transaction.ticketCheck.cktmSpecified = true;
                         transaction.ticketCheck.cktm = readingTime.ToString("yyyy-MM-dd HH:mm:ss");
 
+                        result = 1;
                         LastTransaction = transaction;
                         var ccTrans = GetXmlForCapServerFromTransaction(transaction);
                         ccResult = ExternalCommunication.PostDataToServer(appSettingsServerUrl, ccTrans, ccGuestCardConfig.ccGuestCardSetting.Timeout);
@@ -122,6 +123,9 @@ namespace ValteLix
                                 keepAliveTimer.Start();
                             }
                         }
+
+                        // Every permission carries the same chip, so the first guest-card permission decides.
+                        break;
                     }
                 }
 
@@ -167,7 +171,12 @@ namespace ValteLix
                    && barCode2d[0] == prefix)
                 {
                     var binItem2d = barCode2d.Remove(0, 1);
-                    var intItem2d = Convert.ToInt64(binItem2d);
+                    long intItem2d;
+                    if (!long.TryParse(binItem2d, out intItem2d))
+                    {
+                        LastTransaction = null;
+                        return returntCheckResult;
+                    }
                     var New = Convert.ToString(intItem2d, 2).PadLeft(64, '0');
 
                     var maskNoOnTicket = Convert.ToInt32(New.Substring(1, 2), 2);

@@ -134,6 +134,16 @@ namespace ValteLix.Tests
 
             AssertShown(Check(engine, new DataCarrier("1234567890", 12, 5, 7)), 1, LightSignal.Blue, "Willkommen!", "Willkommen! Maria Huber");
             Assert.Contains("imag=1234567890 chid=12 flag=2", received.ToString());
+            Assert.False(ServicePointManager.SecurityProtocol.HasFlag(SecurityProtocolType.Ssl3));
+            foreach (int[] companies in new[] { new[] { 6, 5 }, new[] { 5, 6 } })
+            {
+                DataCarrier twoPermissions = new DataCarrier("1234567890", 12, companies[0], 7);
+                twoPermissions.PermissionList.Add(new Permission { SellingCompanyId = companies[1], CashComputerId = 7 });
+                AssertShown(Check(engine, twoPermissions), 1, LightSignal.Blue, "Willkommen!", "Willkommen! Maria Huber");
+            }
+            DataCarrier noPermission = new DataCarrier("1234567890");
+            noPermission.PermissionList.Clear();
+            AssertShown(Check(engine, noPermission), 0, LightSignal.Red, "Nicht erlaubt!", " ");
             AssertShown(Check(engine, new DataCarrier("999", 12, 5, 7)), -1, LightSignal.Red, "Unbekannte Karte", "Unbekannte Karte Keine Gästekarte");
             foreach (DataCarrier other in new[] { new DataCarrier("1234567890", 11, 5, 7), new DataCarrier("1234567890", 12, 6, 7), new DataCarrier("1234567890", 12, 5, 8) })
                 AssertShown(Check(engine, other), 0, LightSignal.Red, "Keine Gästekarte", "Keine Gästekarte ");
@@ -167,7 +177,7 @@ namespace ValteLix.Tests
             AssertShown(Check(engine, new DataCarrier(validBarcode)), 1, LightSignal.Blue, "Willkommen!     ", "CapCorn Ticket: Anna Berger");
             Assert.Contains("imag=" + validBarcode + " chid=13 flag=0", received.ToString());
             AssertShown(Check(engine, new DataCarrier(Barcode(1, 5, DateTime.Today.AddDays(1)))), -1, LightSignal.Red, "Unbekannte KarteKeine Gästekarte", "Unbekannte Karte Keine Gästekarte");
-            foreach (string foreign in new[] { "2" + validBarcode.Substring(1), validBarcode.Substring(1), Barcode(2, 5, DateTime.Today), Barcode(1, 6, DateTime.Today) })
+            foreach (string foreign in new[] { "2" + validBarcode.Substring(1), validBarcode.Substring(1), Barcode(2, 5, DateTime.Today), Barcode(1, 6, DateTime.Today), "1ABCDEFGHIJKLMNOPQRS" })
                 AssertShown(Check(engine, new DataCarrier(foreign)), 0, LightSignal.Red, "Keine Gästekarte", "Keine Gästekarte");
         }
 
@@ -197,6 +207,8 @@ namespace ValteLix.Tests
             Assert.Empty(Backlog());
             Assert.Contains("imag=1234567890 chid=12 flag=3", received.ToString());
             Assert.DoesNotContain("imag=5555", received.ToString());
+            File.Delete(@"c:\skidata\trace\CcEmergencyList_1.xml");
+            typeof(Base).GetMethod("ProcessEmergencyList", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
         }
 
         [Fact]

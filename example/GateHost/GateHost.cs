@@ -28,18 +28,19 @@ namespace ValteLix.GateHost
     {
         private readonly string serialNumber;
         private readonly int chipId;
-        private readonly Permission permission;
+
+        public List<IPermissionInfo> PermissionList { get; } = new List<IPermissionInfo>();
 
         public DataCarrier(string serialNumber, int chipId = 12, int sellingCompanyId = 0, int cashComputerId = 0)
         {
             this.serialNumber = serialNumber;
             this.chipId = chipId;
-            permission = new Permission { SellingCompanyId = sellingCompanyId, CashComputerId = cashComputerId };
+            PermissionList.Add(new Permission { SellingCompanyId = sellingCompanyId, CashComputerId = cashComputerId });
         }
 
         public IEnumerable<IPermissionInfo> Permissions()
         {
-            return new[] { permission };
+            return PermissionList;
         }
 
         public int GetChipId()

@@ -148,7 +148,7 @@ namespace ValteLix.DataClasses.CapCorn
             ccResult.result = -9999;
             try
             {
-                System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
                 WebRequest req = WebRequest.Create(url);
                 req.Method = "POST";
@@ -160,16 +160,18 @@ namespace ValteLix.DataClasses.CapCorn
                 System.IO.Stream os = req.GetRequestStream();
                 os.Write(bytes, 0, bytes.Length);
                 os.Close();
-                System.Net.WebResponse resp = req.GetResponse();
-                System.IO.Stream stream = resp.GetResponseStream();
-                System.IO.StreamReader sr = new System.IO.StreamReader(stream, System.Text.Encoding.GetEncoding(1252));
-                string s = sr.ReadToEnd();
-                var start = s.IndexOf("<ccCheckResult>");
-                var end = s.IndexOf("</ccCheckResult>");
-                ccResult = (ccCheckResult)XmlSerialization.DeserializeXmlTo(s.Substring(start, end - start + 16), typeof(ccCheckResult));
-                sr.Close();
-                stream.Close();
-                resp.Close();
+                using (System.Net.WebResponse resp = req.GetResponse())
+                {
+                    System.IO.Stream stream = resp.GetResponseStream();
+                    System.IO.StreamReader sr = new System.IO.StreamReader(stream, System.Text.Encoding.GetEncoding(1252));
+                    string s = sr.ReadToEnd();
+                    var start = s.IndexOf("<ccCheckResult>");
+                    var end = s.IndexOf("</ccCheckResult>");
+                    ccResult = (ccCheckResult)XmlSerialization.DeserializeXmlTo(s.Substring(start, end - start + 16), typeof(ccCheckResult));
+                    sr.Close();
+                    stream.Close();
+                    resp.Close();
+                }
             }
             catch (Exception e)
             {
@@ -189,7 +191,7 @@ namespace ValteLix.DataClasses.CapCorn
 
             try
             {
-                System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
                 WebRequest req = WebRequest.Create(url);
                 req.Method = "POST";
@@ -201,16 +203,18 @@ namespace ValteLix.DataClasses.CapCorn
                 System.IO.Stream os = req.GetRequestStream();
                 os.Write(bytes, 0, bytes.Length);
                 os.Close();
-                System.Net.WebResponse resp = req.GetResponse();
-                System.IO.Stream stream = resp.GetResponseStream();
-                System.IO.StreamReader sr = new System.IO.StreamReader(stream, System.Text.Encoding.GetEncoding(1252));
-                string s = sr.ReadToEnd();
-                var start = s.IndexOf("<ccKeepAliveResult>");
-                var end = s.IndexOf("</ccKeepAliveResult>");
-                ccResult = (KeepAliveResult)XmlSerialization.DeserializeXmlTo(s.Substring(start, end - start + 20), typeof(KeepAliveResult));
-                sr.Close();
-                stream.Close();
-                resp.Close();
+                using (System.Net.WebResponse resp = req.GetResponse())
+                {
+                    System.IO.Stream stream = resp.GetResponseStream();
+                    System.IO.StreamReader sr = new System.IO.StreamReader(stream, System.Text.Encoding.GetEncoding(1252));
+                    string s = sr.ReadToEnd();
+                    var start = s.IndexOf("<ccKeepAliveResult>");
+                    var end = s.IndexOf("</ccKeepAliveResult>");
+                    ccResult = (KeepAliveResult)XmlSerialization.DeserializeXmlTo(s.Substring(start, end - start + 20), typeof(KeepAliveResult));
+                    sr.Close();
+                    stream.Close();
+                    resp.Close();
+                }
             }
             catch (Exception)
             {
