@@ -147,9 +147,9 @@ namespace ValteLix
                     // The name and date are fixed at the first error and kept for the life of the
                     // process.
                     Random rnd = new Random();
-                    int rndString = rnd.Next(1, 9999);
+                    int rndNumber = rnd.Next(1, 9999);
 
-                    swErrors = new StreamWriter(@"c:\skidata\bin\CcGuestCardError_" + rndString.ToString("0000") + "_" + DateTime.Today.ToString("yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture) + ".log", true);
+                    swErrors = new StreamWriter(@"c:\skidata\bin\CcGuestCardError_" + rndNumber.ToString("0000") + "_" + DateTime.Today.ToString("yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture) + ".log", true);
                     swErrors.AutoFlush = true;
                 }
 
@@ -168,17 +168,17 @@ namespace ValteLix
             // The checkpoint id is kept for the daily trace rollover and for keep-alives.
             globalCheckpointId = checkpointId;
 
-            string traceFodler = @"c:\skidata\trace\";
+            string traceFolder = @"c:\skidata\trace\";
 
             if (ccConfigFileLoaded)
-                traceFodler = ccGuestCardConfig.ccGuestCardSetting.LogDirectory;
+                traceFolder = ccGuestCardConfig.ccGuestCardSetting.LogDirectory;
 
-            if (!traceFodler.EndsWith("\\"))
-                traceFodler += "\\";
+            if (!traceFolder.EndsWith("\\"))
+                traceFolder += "\\";
 
             // The writer opens in append mode, so restarting on the same day continues the
             // existing file.
-            sw = new StreamWriter(traceFodler + "CcGuestCardCheckEngine_" + checkpointId + "_" + DateTime.Today.ToString("yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture) + ".log", true);
+            sw = new StreamWriter(traceFolder + "CcGuestCardCheckEngine_" + checkpointId + "_" + DateTime.Today.ToString("yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture) + ".log", true);
             sw.AutoFlush = true;
             traceOk = true;
             traceFileDate = DateTime.Today;
@@ -190,7 +190,7 @@ namespace ValteLix
 
             // file: ccEmergencyList - create empty file, if not already exists
 
-            ccEmergencyListFilePath = traceFodler + "CcEmergencyList_" + checkpointId + ".xml";
+            ccEmergencyListFilePath = traceFolder + "CcEmergencyList_" + checkpointId + ".xml";
 
             try
             {

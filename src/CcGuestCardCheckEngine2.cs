@@ -157,7 +157,7 @@ namespace ValteLix
                 ccResult.transactionDate = readingTime.ToString("yyyy-MM-dd HH:mm:ss");
                 Action action2 = new Action("Keine Gästekarte", LightSignal.Red);
                 Action extAction2 = new Action("Keine Gästekarte", LightSignal.Red);
-                TicketCheckResult returntCheckResult = new TicketCheckResult(transactionId, 0, action2, extAction2);
+                TicketCheckResult returnCheckResult = new TicketCheckResult(transactionId, 0, action2, extAction2);
 
                 string barCode2d = dataCarrier.GetDCSerialNumber();
 
@@ -170,30 +170,30 @@ namespace ValteLix
                 if (barCode2d.Length == 20
                    && barCode2d[0] == prefix)
                 {
-                    var binItem2d = barCode2d.Remove(0, 1);
+                    var strItem2d = barCode2d.Remove(0, 1);
                     long intItem2d;
-                    if (!long.TryParse(binItem2d, out intItem2d))
+                    if (!long.TryParse(strItem2d, out intItem2d))
                     {
                         LastTransaction = null;
-                        return returntCheckResult;
+                        return returnCheckResult;
                     }
-                    var New = Convert.ToString(intItem2d, 2).PadLeft(64, '0');
+                    var binItem2d = Convert.ToString(intItem2d, 2).PadLeft(64, '0');
 
-                    var maskNoOnTicket = Convert.ToInt32(New.Substring(1, 2), 2);
+                    var maskNoOnTicket = Convert.ToInt32(binItem2d.Substring(1, 2), 2);
                     if (ccGuestCardConfig.ccGuestCardSetting.maskNo != maskNoOnTicket)
                     {
                         LastTransaction = null;
-                        return returntCheckResult;
+                        return returnCheckResult;
                     }
 
-                    var sellingCompanyOnTicket = Convert.ToInt32(New.Substring(3, 6), 2);
+                    var sellingCompanyOnTicket = Convert.ToInt32(binItem2d.Substring(3, 6), 2);
 
                     if (ccGuestCardConfig.ccGuestCardSetting.SellingCompanyIds != null
                        && ccGuestCardConfig.ccGuestCardSetting.SellingCompanyIds.SellingCompanyIdList.Any()
                        && ccGuestCardConfig.ccGuestCardSetting.SellingCompanyIds.SellingCompanyIdList.All(x => x.id != sellingCompanyOnTicket))
                     {
                         LastTransaction = null;
-                        return returntCheckResult;
+                        return returnCheckResult;
                     }
 
                     Transaction transaction = new Transaction();
@@ -240,7 +240,7 @@ namespace ValteLix
                     {
                         emergency = true;
 
-                        int validUntil = Convert.ToInt32(New.Substring(31, 13), 2);
+                        int validUntil = Convert.ToInt32(binItem2d.Substring(31, 13), 2);
                         DateTime valid;
                         DateTime dateTime = DateTime.Today;
                         dateTime = new DateTime((dateTime.Year / 20) * 20, 1, 1, 23, 59, 59);
@@ -329,7 +329,7 @@ namespace ValteLix
                     return new TicketCheckResult(transactionId, result, action, extAction);
                 }
                 LastTransaction = null;
-                return returntCheckResult;
+                return returnCheckResult;
             }
         }
         
