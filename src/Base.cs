@@ -96,15 +96,15 @@ namespace ValteLix
                 if (!string.IsNullOrWhiteSpace(ccGuestCardConfig.ccGuestCardSetting.LogDirectory) && !Directory.Exists(ccGuestCardConfig.ccGuestCardSetting.LogDirectory))
                     errorMsg += "LogDirectory path in CcGuestCardSetting.cfg (=\"" + ccGuestCardConfig.ccGuestCardSetting.LogDirectory + "\") can not be found on your hard disk!";
 
-                // Every post uses Timeout * 2, so the default of 1000 gives 2000 for each request.
-                if (Convert.ToInt32(ccGuestCardConfig.ccGuestCardSetting.Timeout) <= 0)
+                // Keep-alive and backlog posts use Timeout * 2, so the default of 1000 gives them 2000.
+                if (ccGuestCardConfig.ccGuestCardSetting.Timeout <= 0)
                     ccGuestCardConfig.ccGuestCardSetting.Timeout = 1000;
 
                 try
                 {
-                    // This has its own try, so a KeepAlive value that cannot be converted falls
-                    // back to 15 minutes instead of failing the whole load.
-                    if (Convert.ToInt32(ccGuestCardConfig.ccGuestCardSetting.KeepAlive) <= 0)
+                    // This has its own try, so KeepAlive falls back to 15 minutes instead of
+                    // failing the whole load.
+                    if (ccGuestCardConfig.ccGuestCardSetting.KeepAlive <= 0)
                         ccGuestCardConfig.ccGuestCardSetting.KeepAlive = 15; // default
                 }
                 catch (Exception)
@@ -114,10 +114,10 @@ namespace ValteLix
 
                 // The validity is compared in minutes, so the default of 259200 keeps offline
                 // transactions for 180 days.
-                if (Convert.ToInt32(ccGuestCardConfig.ccGuestCardSetting.OfflineTransactionsValidity) <= 0)
+                if (ccGuestCardConfig.ccGuestCardSetting.OfflineTransactionsValidity <= 0)
                     ccGuestCardConfig.ccGuestCardSetting.OfflineTransactionsValidity = 259200;
 
-                if (Convert.ToInt32(ccGuestCardConfig.ccGuestCardSetting.EmergencyTransactionsIntervall) <= 0)
+                if (ccGuestCardConfig.ccGuestCardSetting.EmergencyTransactionsIntervall <= 0)
                     ccGuestCardConfig.ccGuestCardSetting.EmergencyTransactionsIntervall = 60; // default
             }
             catch (Exception ex)
@@ -329,8 +329,7 @@ namespace ValteLix
 
                 using (StreamWriter sw = new StreamWriter(ccEmergencyListFilePath))
                 {
-                    string xmLstring = XmlSerialization.SerializeObjectToXML(deSerializedTransactionList);
-                    sw.Write(xmLstring);
+                    sw.Write(XmlSerialization.SerializeObjectToXML(deSerializedTransactionList));
                 }
             }
 

@@ -6,8 +6,6 @@ using ValteLix.DataClasses.CapCorn;
 using System;
 using System.Linq;
 
-using System.Security;
-
 using Action = SkiData.Common.checkresult.Action;
 
 namespace ValteLix
@@ -18,8 +16,7 @@ namespace ValteLix
 
         public ITicketCheckResult CheckTicket(IDataCarrier3 dataCarrier, SkiData.Ski.Access.ICheckpoint checkpoint, DateTime readingTime, int transactionId)
         {
-            if (dataCarrier != null)
-            if (!ccConfigFileLoaded)
+            if (dataCarrier != null && !ccConfigFileLoaded)
             {
                 Action action = new Action("Fehler CapCorn Plugin Konfiguration! Konfig prüfen!", LightSignal.Red);
                 Action extAction = new Action("CapCorn Error   Konfig prüfen!", LightSignal.Red);
@@ -27,7 +24,7 @@ namespace ValteLix
             }
            
             if (!setupRun)
-                if (checkpoint != null && Convert.ToInt32( checkpoint.Id) > 0)
+                if (checkpoint != null && checkpoint.Id > 0)
                     Base.Setup(checkpoint.Id);
                 else
                     Base.Setup(transactionId);
@@ -129,10 +126,8 @@ namespace ValteLix
                     }
                 }
 
-                var txtLine1 = "";
-
                 var message = ccResult != null ? ccResult.displaytextLine1 + " " + ccResult.displaytextLine2 : "Kein Ergebnis vom Gästekartensystem";
-                txtLine1 = ccResult != null ? ccResult.displaytextLine1 : "";
+                var txtLine1 = ccResult != null ? ccResult.displaytextLine1 : "";
 
                 if (string.IsNullOrEmpty(txtLine1))
                 {
@@ -241,10 +236,7 @@ namespace ValteLix
                         emergency = true;
 
                         int validUntil = Convert.ToInt32(binItem2d.Substring(31, 13), 2);
-                        DateTime valid;
-                        DateTime dateTime = DateTime.Today;
-                        dateTime = new DateTime((dateTime.Year / 20) * 20, 1, 1, 23, 59, 59);
-                        valid = new DateTime((dateTime.Year / 20) * 20, 1, 1, 23, 59, 59).AddDays(validUntil);
+                        DateTime valid = new DateTime((DateTime.Today.Year / 20) * 20, 1, 1, 23, 59, 59).AddDays(validUntil);
 
                         if (readingTime <= valid)
                         {

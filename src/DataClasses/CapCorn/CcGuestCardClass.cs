@@ -153,8 +153,7 @@ namespace ValteLix.DataClasses.CapCorn
                 WebRequest req = WebRequest.Create(url);
                 req.Method = "POST";
                 req.Timeout = timeout;
-                string ccXml = xml;
-                byte[] bytes = System.Text.Encoding.Default.GetBytes(ccXml);
+                byte[] bytes = System.Text.Encoding.Default.GetBytes(xml);
                 req.ContentType = "text/xml";
                 req.ContentLength = bytes.Length;
                 System.IO.Stream os = req.GetRequestStream();
@@ -196,8 +195,7 @@ namespace ValteLix.DataClasses.CapCorn
                 WebRequest req = WebRequest.Create(url);
                 req.Method = "POST";
                 req.Timeout = timeout;
-                string ccXml = xml;
-                byte[] bytes = System.Text.Encoding.Default.GetBytes(ccXml);
+                byte[] bytes = System.Text.Encoding.Default.GetBytes(xml);
                 req.ContentType = "text/xml";
                 req.ContentLength = bytes.Length;
                 System.IO.Stream os = req.GetRequestStream();
@@ -374,7 +372,6 @@ namespace ValteLix.DataClasses.CapCorn
                 })
                 {
                     xmlSerializer.Serialize(writer, item);
-                    stream = (MemoryStream)writer.BaseStream;
                     xmlString = new UTF8Encoding().GetString(stream.ToArray());
                     stream.Dispose();
                     // Hack to delete the first character
